@@ -28,7 +28,7 @@ public sealed class Installer
     public string DataFolder => dataFolder;
 
     /// <summary>
-    /// Looks for an already prepared copy under either folder name. For an Extract action, a ready
+    /// Looks for an already prepared copy under either folder name. For a Run action, a ready
     /// folder with a locatable executable wins; otherwise the first ready folder is returned with a
     /// null executable.
     /// </summary>
@@ -49,10 +49,10 @@ public sealed class Installer
                 // Runs before the executable lookup so that a layout change interrupted earlier is
                 // finished first.
                 NormalizeLayout(folder, app);
-                var executable = action == CatalogAction.Extract
+                var executable = action == CatalogAction.Run
                     ? FindExecutable(folder, app)
                     : null;
-                if (action != CatalogAction.Extract || executable != null)
+                if (action != CatalogAction.Run || executable != null)
                     return (folder, executable);
                 unmarked ??= (folder, null);
             }
@@ -292,7 +292,7 @@ public sealed class Installer
                     + "\n\nArchive kept: C-Apps-Data\\Temp\\" + app.ArchiveName);
             }
             NormalizeLayout(folder, app);
-            var executable = action == CatalogAction.Extract
+            var executable = action == CatalogAction.Run
                 ? FindExecutable(folder, app)
                 : null;
             cancellation.ThrowIfCancellationRequested();
@@ -415,7 +415,7 @@ public sealed class Installer
         if (kind == PackageKind.Archive || !AppEntry.ValidCacheKey(app.CacheKey) || string.IsNullOrWhiteSpace(app.Id)
             || app.Size <= 0 || !SafePath.ValidSegment(archiveName))
             throw new CloudAppsException("This download entry is invalid.");
-        if (action == CatalogAction.Extract || kind == PackageKind.Installer && (
+        if (action == CatalogAction.Run || kind == PackageKind.Installer && (
             action != CatalogAction.Install || (!archiveName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)
             && !archiveName.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)))
             || (kind != PackageKind.Installer && action == CatalogAction.Install))

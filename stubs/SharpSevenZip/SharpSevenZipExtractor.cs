@@ -1,0 +1,104 @@
+// Stand-in for SharpSevenZip and the native 7-Zip engine on non-Windows builds. It reads zip and
+// 7z archives through the managed SharpCompress package; the engine path it is given is unused.
+using SharpCompress.Archives;
+using SharpCompress.Archives.SevenZip;
+using SharpCompress.Archives.Zip;
+using SharpCompress.Common;
+using SharpCompress.Readers;
+using SharpSevenZip.EventArguments;
+
+namespace SharpSevenZip;
+
+public enum InArchiveFormat
+{
+    SevenZip,
+    Zip,
+}
+
+public enum EventSynchronizationStrategy
+{
+    AlwaysSynchronous,
+}
+
+public readonly record struct ArchiveFileInfo(
+    string FileName, uint Attributes, bool IsDirectory, ulong Size);
+
+public abstract class SharpSevenZipBase
+{
+    public static string? LibraryPath { get; private set; }
+
+    public static void SetLibraryPath(string libraryPath) => LibraryPath = libraryPath;
+}
+
+public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
+{
+    private readonly IArchive archive;
+
+    public SharpSevenZipExtractor(string archiveFullName, string password, InArchiveFormat format)
+    {
+        var options = new ReaderOptions { Password = password };
+        archive = format == InArchiveFormat.Zip
+            ? ZipArchive.Open(archiveFullName, options)
+            : SevenZipArchive.Open(archiveFullName, options);
+        ArchiveFileData = [.. archive.Entries.Select(Describe)];
+    }
+
+    private static ArchiveFileInfo Describe(IEntry entry) =>
+        new(entry.Key ?? "", (uint)(entry.Attrib ?? 0), entry.IsDirectory, (ulong)entry.Size);
+
+    public EventSynchronizationStrategy EventSynchronization { get; set; }
+
+    public bool PreserveDirectoryStructure { get; set; } = true;
+
+    public IReadOnlyList<ArchiveFileInfo> ArchiveFileData { get; }
+
+    public event EventHandler<FileInfoEventArgs>? FileExtractionStarted;
+
+    public event EventHandler<FileOverwriteEventArgs>? FileExists;
+
+    public event EventHandler<ProgressEventArgs>? Extracting;
+
+    public event EventHandler<EventArgs>? ExtractionFinished;
+
+    /// <summary>
+    /// Writes the entries in archive order and stops at the first cancelled event; the finished
+    /// event is raised only when every entry was written.
+    /// </summary>
+    public void ExtractArchive(string directory)
+    {
+        var total = Math.Max(1, ArchiveFileData.Sum(entry => (long)entry.Size));
+        long done = 0;
+        using var reader = archive.ExtractAllEntries();
+        while (reader.MoveToNextEntry())
+        {
+            var info = Describe(reader.Entry);
+            var started = new FileInfoEventArgs(info);
+            FileExtractionStarted?.Invoke(this, started);
+            if (started.Cancel)
+                return;
+            var relative = info.FileName.Replace('\\', '/');
+            var target = Path.Combine(
+                directory, PreserveDirectoryStructure ? relative : Path.GetFileName(relative));
+            if (info.IsDirectory)
+            {
+                Directory.CreateDirectory(target);
+                continue;
+            }
+            if (File.Exists(target))
+            {
+                var exists = new FileOverwriteEventArgs(target);
+                FileExists?.Invoke(this, exists);
+                if (exists.Cancel)
+                    return;
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            using (var output = File.Create(target))
+                reader.WriteEntryTo(output);
+            done += (long)info.Size;
+            Extracting?.Invoke(this, new ProgressEventArgs((byte)(100 * done / total)));
+        }
+        ExtractionFinished?.Invoke(this, EventArgs.Empty);
+    }
+
+    public void Dispose() => archive.Dispose();
+}
