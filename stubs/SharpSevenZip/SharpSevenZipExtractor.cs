@@ -68,10 +68,9 @@ public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
     {
         var total = Math.Max(1, ArchiveFileData.Sum(entry => (long)entry.Size));
         long done = 0;
-        using var reader = archive.ExtractAllEntries();
-        while (reader.MoveToNextEntry())
+        foreach (var (entry, write) in Entries())
         {
-            var info = Describe(reader.Entry);
+            var info = Describe(entry);
             var started = new FileInfoEventArgs(info);
             FileExtractionStarted?.Invoke(this, started);
             if (started.Cancel)
@@ -93,11 +92,28 @@ public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
             }
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             using (var output = File.Create(target))
-                reader.WriteEntryTo(output);
+                write(output);
             done += (long)info.Size;
             Extracting?.Invoke(this, new ProgressEventArgs((byte)(100 * done / total)));
         }
         ExtractionFinished?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>
+    /// A 7z archive is read front to back in one pass, since its entries share compressed
+    /// blocks; a zip archive opens each entry on its own.
+    /// </summary>
+    private IEnumerable<(IEntry entry, Action<Stream> write)> Entries()
+    {
+        if (archive.Type != ArchiveType.SevenZip)
+        {
+            foreach (var entry in archive.Entries)
+                yield return (entry, output => entry.WriteTo(output));
+            yield break;
+        }
+        using var reader = archive.ExtractAllEntries();
+        while (reader.MoveToNextEntry())
+            yield return (reader.Entry, reader.WriteEntryTo);
     }
 
     public void Dispose() => archive.Dispose();
