@@ -2,17 +2,9 @@
 // CloudApps.Core reads or sets.
 namespace SharpSevenZip.EventArguments;
 
-public sealed class FileInfoEventArgs(ArchiveFileInfo fileInfo) : EventArgs
+/// <summary>Lets a handler stop the extraction before the entry at hand is written.</summary>
+public sealed class FileEventArgs : EventArgs
 {
-    public ArchiveFileInfo FileInfo { get; } = fileInfo;
-
-    public bool Cancel { get; set; }
-}
-
-public sealed class FileOverwriteEventArgs(string fileName) : EventArgs
-{
-    public string FileName { get; } = fileName;
-
     public bool Cancel { get; set; }
 }
 

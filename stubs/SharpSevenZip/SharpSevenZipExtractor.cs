@@ -25,9 +25,8 @@ public readonly record struct ArchiveFileInfo(
 
 public abstract class SharpSevenZipBase
 {
-    public static string? LibraryPath { get; private set; }
-
-    public static void SetLibraryPath(string libraryPath) => LibraryPath = libraryPath;
+    /// <summary>The managed engine loads no library, so the path is not used.</summary>
+    public static void SetLibraryPath(string libraryPath) { }
 }
 
 public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
@@ -52,9 +51,9 @@ public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
 
     public IReadOnlyList<ArchiveFileInfo> ArchiveFileData { get; }
 
-    public event EventHandler<FileInfoEventArgs>? FileExtractionStarted;
+    public event EventHandler<FileEventArgs>? FileExtractionStarted;
 
-    public event EventHandler<FileOverwriteEventArgs>? FileExists;
+    public event EventHandler<FileEventArgs>? FileExists;
 
     public event EventHandler<ProgressEventArgs>? Extracting;
 
@@ -71,7 +70,7 @@ public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
         foreach (var (entry, write) in Entries())
         {
             var info = Describe(entry);
-            var started = new FileInfoEventArgs(info);
+            var started = new FileEventArgs();
             FileExtractionStarted?.Invoke(this, started);
             if (started.Cancel)
                 return;
@@ -85,7 +84,7 @@ public sealed class SharpSevenZipExtractor : SharpSevenZipBase, IDisposable
             }
             if (File.Exists(target))
             {
-                var exists = new FileOverwriteEventArgs(target);
+                var exists = new FileEventArgs();
                 FileExists?.Invoke(this, exists);
                 if (exists.Cancel)
                     return;
