@@ -10,7 +10,7 @@ public class DownloadTests : Workspace
     public async Task DownloadsAnInstallerIntoTheCacheOnce()
     {
         var handler = Handler.Files(new() { ["Setup.exe"] = Setup });
-        var installer = new Installer(Root, new HttpClient(handler), new NativeArchiveExtractor());
+        var installer = NewInstaller(handler);
         var app = App("Setup.exe", Setup.Length, "installer");
 
         var path = await installer.DownloadFileAsync(app, Session(), Quiet, default);
@@ -34,7 +34,7 @@ public class DownloadTests : Workspace
     public async Task ArchivesAndMismatchedActionsAreRefused(AppEntry app, string message)
     {
         var handler = Handler.Files([]);
-        var installer = new Installer(Root, new HttpClient(handler), new NativeArchiveExtractor());
+        var installer = NewInstaller(handler);
 
         var error = await Assert.ThrowsAsync<CloudAppsException>(
             () => installer.DownloadFileAsync(app, Session(), Quiet, default));
@@ -51,7 +51,7 @@ public class DownloadTests : Workspace
     public async Task HttpFailuresLeaveNothingBehind(HttpStatusCode status, int sizeError, string message)
     {
         var handler = new Handler(_ => new HttpResponseMessage(status) { Content = new ByteArrayContent(Setup) });
-        var installer = new Installer(Root, new HttpClient(handler), new NativeArchiveExtractor());
+        var installer = NewInstaller(handler);
         var app = App("Setup.exe", Setup.Length + sizeError, "installer");
 
         var error = await Assert.ThrowsAsync<CloudAppsException>(

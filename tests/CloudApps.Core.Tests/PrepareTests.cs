@@ -24,7 +24,7 @@ public class PrepareTests : Workspace
     private (Installer installer, Handler handler) Serve(string name, byte[] archive)
     {
         var handler = Handler.Files(new() { [name] = archive });
-        return (new Installer(Root, new HttpClient(handler), new NativeArchiveExtractor()), handler);
+        return (NewInstaller(handler), handler);
     }
 
     private string AppFolder(string name) => Path.Combine(Root, "C-Apps-Data", "apps", name);
@@ -116,7 +116,7 @@ public class PrepareTests : Workspace
         var big = Zip(["Tools/Tools.exe", "Tools/data.bin"], size: 3 << 20);
         var small = Zip(["Small/Small.exe"]);
         var handler = Handler.Files(new() { ["Tools.zip"] = big, ["Small.zip"] = small });
-        var installer = new Installer(Root, new HttpClient(handler), new NativeArchiveExtractor());
+        var installer = NewInstaller(handler);
         var control = new DownloadControl();
         using var operation = new CancellationTokenSource();
         var answers = new List<bool>();

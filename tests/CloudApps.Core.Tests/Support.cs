@@ -34,6 +34,10 @@ public abstract class Workspace : IDisposable
 
     protected static readonly IProgress<TransferState> Quiet = new Sink(_ => { });
 
+    /// <summary>An installer joined as the launcher joins it, over the given HTTP answers.</summary>
+    private protected Installer NewInstaller(Handler handler) =>
+        new(Root, new HttpClient(handler), new NativeArchiveExtractor());
+
     protected static Session Session(int linkHours = 1, string password = "P4ssw0rd") => new()
     {
         Token = "token",
