@@ -9,6 +9,7 @@ var builder = WebApplication.CreateBuilder(args);
 string Setting(string name, string fallback) => builder.Configuration[name] ?? fallback;
 var files = Path.GetFullPath(Setting("Files", Path.Combine(AppContext.BaseDirectory, "files")));
 var bucket = Setting("Bucket", "cloud-apps");
+string Link(string name) => $"https://{bucket}.r2.cloudflarestorage.com/{name}";
 var app = builder.Build();
 
 app.MapPost("/v1/login", (Credentials credentials) =>
@@ -22,9 +23,9 @@ app.MapPost("/v1/login", (Credentials credentials) =>
     {
         var download = (string)entry["download_url"]!;
         entry["size_bytes"] = new FileInfo(Path.Combine(files, download)).Length;
-        entry["download_url"] = $"https://{bucket}.r2.cloudflarestorage.com/{download}";
+        entry["download_url"] = Link(download);
         if (entry["icon_url"] is JsonValue icon)
-            entry["icon_url"] = $"https://{bucket}.r2.cloudflarestorage.com/{icon}";
+            entry["icon_url"] = Link((string)icon!);
     }
     return Results.Json(new JsonObject
     {
