@@ -1,4 +1,3 @@
-using System.Formats.Tar;
 using System.Runtime.Versioning;
 using System.Security.Cryptography;
 using SharpSevenZip;
