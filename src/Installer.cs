@@ -9,8 +9,8 @@ public sealed class Installer
     private readonly HttpClient http;
     private readonly string dataFolder;
     private readonly IArchiveExtractor extractor;
-    private const string ReadyMarker = ".cloud-apps-ready";
-    private const string PendingMarker = ".cloud-apps-extracting";
+    internal const string ReadyMarker = ".cloud-apps-ready";
+    internal const string PendingMarker = ".cloud-apps-extracting";
     internal const string LayoutMarker = ".cloud-apps-layout";
     private static readonly byte[] MarkerValue = { 1 };
 

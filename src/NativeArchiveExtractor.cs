@@ -37,8 +37,8 @@ public sealed class NativeArchiveExtractor : IArchiveExtractor
             var segments = SafePath.Segments(relative);
             if (segments.Any(segment =>
                     segment.Equals(Installer.LayoutMarker, StringComparison.OrdinalIgnoreCase))
-                || segments[0].Equals(".cloud-apps-extracting", StringComparison.OrdinalIgnoreCase)
-                || segments[0].Equals(".cloud-apps-ready", StringComparison.OrdinalIgnoreCase))
+                || segments[0].Equals(Installer.PendingMarker, StringComparison.OrdinalIgnoreCase)
+                || segments[0].Equals(Installer.ReadyMarker, StringComparison.OrdinalIgnoreCase))
                 throw new CloudAppsException("A file in the archive uses a reserved name.");
             // 0x400 is the Windows reparse-point attribute. The high 16 bits carry the Unix mode,
             // where 0xA000 marks a symlink.
