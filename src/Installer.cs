@@ -271,7 +271,7 @@ public sealed class Installer
             // The pending marker shows the folder is incomplete; the finally block deletes the
             // folder unless it reaches the ready state.
             File.WriteAllBytes(Path.Combine(folder, PendingMarker), MarkerValue);
-            progress.Report(new("Loading", null, 0, 0, 0));
+            progress.Report(new("Loading"));
             try
             {
                 await Task.Run(
@@ -298,7 +298,7 @@ public sealed class Installer
             File.WriteAllText(Path.Combine(folder, PendingMarker), app.Id);
             File.Move(Path.Combine(folder, PendingMarker), Path.Combine(folder, ReadyMarker));
             ready = true;
-            progress.Report(new("Loading · 100%", 100, 0, 0, 0));
+            progress.Report(new("Loading · 100%", 100));
             return (folder, executable, true);
         }
         finally
@@ -351,7 +351,7 @@ public sealed class Installer
         // An overall 45-minute cap on top of the caller's cancellation.
         limit.CancelAfter(TimeSpan.FromMinutes(45));
         var timeout = limit.Token;
-        progress.Report(new("Download", null, 0, 0, 0));
+        progress.Report(new("Download"));
         using var response = await http.GetAsync(app.DownloadUri(),
             HttpCompletionOption.ResponseHeadersRead, timeout).ConfigureAwait(false);
         if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)

@@ -61,7 +61,7 @@ public sealed class NativeArchiveExtractor : IArchiveExtractor
         long nextUpdate = 0;
         int displayed = 0;
         var completed = false;
-        progress.Report(new("Loading · 0%", 0, 0, 0, 0));
+        progress.Report(new("Loading · 0%", 0));
         extractor.FileExtractionStarted += (_, args) => args.Cancel = cancellation.IsCancellationRequested;
         // Never overwrites an existing file; combined with the size check below, this turns a
         // collision into a failure.
@@ -75,7 +75,7 @@ public sealed class NativeArchiveExtractor : IArchiveExtractor
                 return;
             displayed = percent;
             nextUpdate = timer.ElapsedMilliseconds + 250;
-            progress.Report(new($"Loading · {percent}%", percent, 0, 0, 0));
+            progress.Report(new($"Loading · {percent}%", percent));
         };
         extractor.ExtractArchive(destination);
         cancellation.ThrowIfCancellationRequested();
@@ -83,7 +83,7 @@ public sealed class NativeArchiveExtractor : IArchiveExtractor
         // finishing.
         if (!completed)
             throw new CloudAppsException("7-Zip stopped extracting the archive.");
-        progress.Report(new("Loading · 99%", 99, 0, 0, 0));
+        progress.Report(new("Loading · 99%", 99));
         // Each listed file must exist with its declared size and must not be a link.
         foreach (var (path, size) in outputs)
         {
