@@ -40,9 +40,9 @@ public sealed class NativeArchiveExtractor : IArchiveExtractor
                 || segments[0].Equals(Installer.PendingMarker, StringComparison.OrdinalIgnoreCase)
                 || segments[0].Equals(Installer.ReadyMarker, StringComparison.OrdinalIgnoreCase))
                 throw new CloudAppsException("A file in the archive uses a reserved name.");
-            // 0x400 is the Windows reparse-point attribute. The high 16 bits carry the Unix mode,
-            // where 0xA000 marks a symlink.
-            if ((entry.Attributes & 0x400) != 0 || (entry.Attributes >> 16 & 0xF000) == 0xA000)
+            // The high 16 bits carry the Unix mode, where 0xA000 marks a symlink.
+            if ((entry.Attributes & (uint)FileAttributes.ReparsePoint) != 0
+                || (entry.Attributes >> 16 & 0xF000) == 0xA000)
                 throw new CloudAppsException("The archive contains a Windows file link or symbolic link.");
             var target = SafePath.Resolve(destination, relative);
             if (!entry.IsDirectory)
