@@ -180,9 +180,9 @@ public sealed class Installer
             if (File.Exists(withoutWrapper))
                 return withoutWrapper;
         }
-        var executableName = SafePath.Resolve(folder, wanted[^1]);
-        if (File.Exists(executableName))
-            return executableName;
+        var topLevel = SafePath.Resolve(folder, wanted[^1]);
+        if (File.Exists(topLevel))
+            return topLevel;
         if (!Directory.Exists(folder))
             return null;
         var wrappers = Directory.EnumerateDirectories(folder).Take(2).ToArray();
